@@ -36,7 +36,7 @@ namespace elreLix.Launcher
         public bool GraphicsFailure { get; private set; }
 
         /// <summary>The first display adapter's DriverDesc and DriverVersion.</summary>
-        public static (string Device, string Version) GraphicsInfo()
+        public static (string Adapter, string Driver) GraphicsInfo()
         {
             if (!OperatingSystem.IsWindows())
                 return ("unknown", "unknown");

@@ -346,7 +346,7 @@ sealed class Updater
                     using var response = await _http.GetAsync(new Uri(ChannelUrl + "chunks/" + chunk.sha256),
                         HttpCompletionOption.ResponseHeadersRead, token);
                     response.EnsureSuccessStatusCode();
-                    await using var stream = await response.Content.ReadAsStreamAsync(token);
+                    using var stream = await response.Content.ReadAsStreamAsync(token);
                     // The buffer is sized from the declared chunk size, and ReadExactlyAsync
                     // throws EndOfStreamException if the body is shorter.
                     var bytes = new byte[chunk.size];
@@ -390,8 +390,8 @@ sealed class Updater
         long written = 0;
         // FileMode.Create truncates a .part file left by an earlier try; the stream uses
         // asynchronous I/O.
-        await using (var source = await response.Content.ReadAsStreamAsync(ct))
-        await using (var destination = new FileStream(temp, FileMode.Create, FileAccess.Write,
+        using (var source = await response.Content.ReadAsStreamAsync(ct))
+        using (var destination = new FileStream(temp, FileMode.Create, FileAccess.Write,
             FileShare.None, BufferBytes, true))
         {
             var buffer = new byte[BufferBytes];

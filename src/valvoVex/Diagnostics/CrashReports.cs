@@ -1,9 +1,10 @@
 /*
  * Turns exceptions into small JSON crash reports in a local folder and later posts them to a
  * reporting endpoint. Capture prunes the folder, builds a report from type and method names only,
- * and writes it atomically. SendPendingAsync uploads the oldest reports that have sat untouched
- * for ten minutes. A file's last write time serves as its retry clock: it is restamped before each
- * attempt and after a failure.
+ * and writes it atomically. Record writes one the same way with the category and code given, also
+ * for a failure without an exception, such as a game that exited non-zero. SendPendingAsync
+ * uploads the oldest reports that have sat untouched for ten minutes. A file's last write time
+ * serves as its retry clock: it is restamped before each attempt and after a failure.
  */
 using System.Diagnostics;
 using System.Net;
@@ -81,16 +82,20 @@ public sealed class CrashReports
         }
     }
 
-    public void Capture(Exception exception, string source)
+    public void Capture(Exception exception, string source) => Save(Build(exception, source, DateTime.UtcNow));
+
+    public void Record(string source, string category, Exception? exception = null, int? exitCode = null) =>
+        Save(Build(exception, source, DateTime.UtcNow) with { Category = category, Code = exitCode });
+
+    private void Save(CrashReport report)
     {
         lock (_gate)
         {
             Directory.CreateDirectory(_directory);
-            // Pruning runs before the build, so it happens even when the new report is then
+            // Pruning runs before the size check, so it happens even when the new report is then
             // dropped for size.
             CleanupLocked(10, DateTime.UtcNow);
         }
-        var report = Build(exception, source, DateTime.UtcNow);
         var bytes = JsonSerializer.SerializeToUtf8Bytes(report);
         if (bytes.Length > MaxBytes) return;
         lock (_gate)
@@ -182,9 +187,10 @@ public sealed class CrashReports
     private static string Technical(string value) =>
         Regex.Replace(value[..Math.Min(value.Length, 256)], @"[^A-Za-z0-9_.+`<>\[\],=-]", "_");
 
-    public CrashReport Build(Exception exception, string source, DateTime utc)
+    public CrashReport Build(Exception? exception, string source, DateTime utc)
     {
-        var frames = new StackTrace(exception, true).GetFrames() ?? [];
+        // A report without an exception has no frames and the error type "none".
+        var frames = (exception == null ? null : new StackTrace(exception, true).GetFrames()) ?? [];
         // Frames without a method are dropped and repeated methods collapse, keeping the first 32.
         var methods = frames.Select(f => f.GetMethod())
             .Where(m => m != null)
@@ -194,7 +200,7 @@ public sealed class CrashReports
             .Select(Technical).ToArray();
         // Only the source and exception type are hashed, so every crash of the same kind from one
         // source gets the same Id. The first 16 hex digits keep 64 bits of the hash.
-        var hex = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(source + '\0' + exception.GetType().FullName)));
+        var hex = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(source + '\0' + exception?.GetType().FullName)));
         return new CrashReport(
             1, "CRASH-" + hex[..16], utc.ToString("yyyy-MM-dd HH:mm:ss"), source,
             exception is OutOfMemoryException ? "memory" : "exception",
@@ -202,7 +208,7 @@ public sealed class CrashReports
             RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant(),
             exception is AccessViolationException ? GraphicsAdapter : "not_applicable",
             exception is AccessViolationException ? GraphicsDriver : "not_applicable",
-            Technical(exception.GetType().FullName ?? nameof(Exception)),
+            exception == null ? "none" : Technical(exception.GetType().FullName ?? nameof(Exception)),
             null, methods);
     }
 }

@@ -192,8 +192,8 @@ public static class PatchChunks
         sourcePath ??= target;
         // When no index is passed, the source file is indexed on the thread pool.
         localIndex ??= await Task.Run(() => Index(sourcePath, ct), ct);
-        await using var original = File.Exists(sourcePath) ? File.OpenRead(sourcePath) : null;
-        await using var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, true);
+        using var original = File.Exists(sourcePath) ? File.OpenRead(sourcePath) : null;
+        using var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, true);
         // stop lets the finally block cancel prefetches when the loop exits, even by exception.
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var fetches = new Dictionary<int, Task<byte[]>>();

@@ -258,7 +258,9 @@ internal sealed class MainForm : Form
                     return;
                 }
                 SetStatus($"Preparing update for {outdated.Count} file(s)...");
-                await _updater.DownloadAsync(outdated, (done, all, speed) => BeginInvoke(new Action(() =>
+                // The download reports from this thread, so Invoke shows each report at once; a
+                // posted one could land after "Update Completed..." and overwrite it.
+                await _updater.DownloadAsync(outdated, (done, all, speed) => Invoke(new Action(() =>
                 {
                     _progress.Value = done / (double)all;
                     // For example 50 of 200 MB at 1,572,864 bytes per second shows "Updating...

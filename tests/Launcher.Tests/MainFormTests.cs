@@ -1,7 +1,8 @@
 /*
  * The launcher window as Program runs it, with launcher.cfg beside the exe (here the tests' own
  * folder): it starts, creates its folders and tells of an update server it cannot reach, its home
- * button says when no browser opens, and its close button closes it.
+ * button says when no browser opens, and its close button closes it. Updated from the
+ * patch-server stand-in, START starts a game of another name and the window closes.
  */
 using System.Diagnostics;
 using System.Net;
@@ -11,6 +12,8 @@ using elreLix.Launcher;
 
 namespace Launcher.Tests;
 
+// Windows Forms under Mono wants one window-making test at a time.
+[Collection("Windows Forms")]
 public sealed class MainFormTests : IDisposable
 {
     private static readonly string ConfigPath = Path.Combine(AppContext.BaseDirectory, "launcher.cfg");
@@ -68,5 +71,40 @@ public sealed class MainFormTests : IDisposable
         Assert.Equal("Cannot open the home page.", Status(form));
         Click(Button(form, 765));
         Assert.True(form.IsDisposed);
+    }
+
+    [Fact]
+    public void AnUpdatedInstallStartsAGameOfAnotherNameAndCloses()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "form-" + Guid.NewGuid().ToString("N"))).FullName;
+        var installed = Path.Combine(AppContext.BaseDirectory, "Binaries", "other_game.exe");
+        // The untracked game inherits this, so the file it creates shows that it started.
+        var started = Path.Combine(dir, "started");
+        Environment.SetEnvironmentVariable("VALVOVEX_READY_FILE", started);
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "game", "Binaries"));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "valvoVex_Game.exe"), Path.Combine(dir, "game", "Binaries", "other_game.exe"));
+            Stubs.ReleaseTool.Make(Path.Combine(dir, "game"), Path.Combine(dir, "server", "live"), "1.4", 27, gameExe: "Binaries/other_game.exe");
+            var port = FreePort();
+            using var server = new Stubs.PatchServer(Path.Combine(dir, "server"), port);
+
+            var form = ShowUntilStartEnabled($"url=http://127.0.0.1:{port}/");
+            Assert.Equal(("Update Completed...", "valvoVex  v1.4  build 27"), (Status(form), form.Text));
+            Assert.True(File.Exists(installed));
+            Click(Button(form, 355));
+
+            Assert.True(form.IsDisposed);
+            var clock = Stopwatch.StartNew();
+            while (!File.Exists(started) && clock.Elapsed < TimeSpan.FromSeconds(20)) Thread.Sleep(100);
+            Assert.True(File.Exists(started));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("VALVOVEX_READY_FILE", null);
+            File.Delete(installed);
+            File.Delete(Path.Combine(AppContext.BaseDirectory, "launcher-cache.json"));
+            Directory.Delete(dir, true);
+        }
     }
 }

@@ -1,10 +1,8 @@
 /*
- * The news feed as the window uses it: a feed served on 127.0.0.1 is fetched, cached and read back
- * from the cache; a bad download is rejected and leaves the cache alone; a bad cache gives no news.
+ * The news feed as the window uses it: a feed served by the patch-server stand-in is fetched,
+ * cached and read back from the cache; a bad download is rejected and leaves the cache alone; a
+ * bad cache gives no news.
  */
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using elreLix.Launcher;
 
@@ -59,22 +57,13 @@ public sealed class NewsTests : IDisposable
         Assert.Equal("", feed.Homepage);
     }
 
-    /// <summary>Serves one response with the body on a free loopback port and fetches it.</summary>
+    /// <summary>Serves the body with the patch-server stand-in and fetches it.</summary>
     private async Task<LauncherFeed> FetchServedAsync(string body)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var fetch = NewsFeed.FetchAsync($"http://127.0.0.1:{port}/news.json", CachePath, CancellationToken.None);
-        var context = await listener.GetContextAsync();
-        Assert.Equal("/news.json", context.Request.Url!.AbsolutePath);
-        var bytes = Encoding.UTF8.GetBytes(body);
-        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-        context.Response.Close();
-        return await fetch;
+        var served = Directory.CreateDirectory(Path.Combine(_dir, "served")).FullName;
+        File.WriteAllText(Path.Combine(served, "news.json"), body);
+        var port = MainFormTests.FreePort();
+        using var server = new Stubs.PatchServer(served, port);
+        return await NewsFeed.FetchAsync($"http://127.0.0.1:{port}/news.json", CachePath, CancellationToken.None);
     }
 }

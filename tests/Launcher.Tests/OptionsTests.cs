@@ -8,6 +8,8 @@ using elreLix.Launcher;
 
 namespace Launcher.Tests;
 
+// Windows Forms under Mono wants one window-making test at a time.
+[Collection("Windows Forms")]
 public sealed class OptionsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "options-" + Guid.NewGuid().ToString("N"))).FullName;

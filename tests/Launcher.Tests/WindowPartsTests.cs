@@ -8,6 +8,8 @@ using elreLix.Launcher;
 
 namespace Launcher.Tests;
 
+// Windows Forms under Mono wants one window-making test at a time.
+[Collection("Windows Forms")]
 public class WindowPartsTests
 {
     private static void Raise(Control control, string method) =>

@@ -34,7 +34,7 @@ namespace System.Windows.Forms
 
 namespace System.Net.Http
 {
-    /// <summary>The kinds of failure that net48's WebException statuses can tell apart.</summary>
+    /// <summary>The kinds of connection failure that the inner exceptions on net48 and Mono tell apart.</summary>
     internal enum HttpRequestError { Unknown, NameResolutionError, ConnectionError, SecureConnectionError, InvalidResponse, ResponseEnded }
 }
 

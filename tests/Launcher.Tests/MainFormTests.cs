@@ -7,7 +7,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using elreLix.Launcher;
 
 namespace Launcher.Tests;
@@ -44,9 +43,6 @@ public sealed class MainFormTests : IDisposable
 
     internal static ImageButton Button(MainForm form, int x) => form.Controls.OfType<ImageButton>().Single(button => button.Left == x);
 
-    internal static void Click(Control control) =>
-        control.GetType().GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, [EventArgs.Empty]);
-
     private static string Status(MainForm form) => form.Controls.OfType<Label>().Single().Text;
 
     [Fact]
@@ -67,9 +63,9 @@ public sealed class MainFormTests : IDisposable
     {
         var form = ShowUntilStartEnabled($"url=http://127.0.0.1:{FreePort()}/\nhomepage=http://127.0.0.1:{FreePort()}/");
 
-        Click(Button(form, 487));
+        WindowPartsTests.Raise(Button(form, 487), "OnClick");
         Assert.Equal("Cannot open the home page.", Status(form));
-        Click(Button(form, 765));
+        WindowPartsTests.Raise(Button(form, 765), "OnClick");
         Assert.True(form.IsDisposed);
     }
 
@@ -92,7 +88,7 @@ public sealed class MainFormTests : IDisposable
             var form = ShowUntilStartEnabled($"url=http://127.0.0.1:{port}/");
             Assert.Equal(("Update Completed...", "valvoVex  v1.4  build 27"), (Status(form), form.Text));
             Assert.True(File.Exists(installed));
-            Click(Button(form, 355));
+            WindowPartsTests.Raise(Button(form, 355), "OnClick");
 
             Assert.True(form.IsDisposed);
             var clock = Stopwatch.StartNew();

@@ -12,7 +12,7 @@ namespace Launcher.Tests;
 [Collection("Windows Forms")]
 public class WindowPartsTests
 {
-    private static void Raise(Control control, string method) =>
+    internal static void Raise(Control control, string method) =>
         control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, [EventArgs.Empty]);
 
     private static Color Pixel(Control control, int x, int y)

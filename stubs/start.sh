@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # The README's start: builds everything, makes a sample release from the game stand-in (once; `rm
-# -rf run` starts over), serves it with the patch-server stand-in on 127.0.0.1:18080, installs the
-# launcher in run/install with a launcher.cfg pointing at that server, and runs it with Mono on the
+# -rf run` starts over), serves it with the patch-server stand-in on port 18080, installs the
+# launcher in run/install with a launcher.cfg pointing at that server on 127.0.0.1, and runs it with Mono on the
 # display given as the first argument (default: $DISPLAY). The server stops when the launcher does.
 set -euo pipefail
 cd "$(dirname "$0")/.."

@@ -1,5 +1,6 @@
 /*
- * Stand-in for the patch server. It serves a release folder over HTTP on 127.0.0.1, as the
+ * Stand-in for the patch server. It serves a release folder over HTTP on its port, for any host
+ * name that reaches it (127.0.0.1, or patch.example mapped there, the crash reports' host), as the
  * launcher's Updater asks for it ({channel}/manifest.json, manifest.sig, files/<path> with
  * percent-escaped segments, chunks/<sha256>) along with anything else in the folder, such as the
  * news feed, and answers 404 for what the folder lacks. It takes crash reports by POST
@@ -18,7 +19,9 @@ public sealed class PatchServer : IDisposable
     public PatchServer(string root, int port)
     {
         _root = Path.GetFullPath(root);
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        // Any host name: a prefix for 127.0.0.1 alone has HttpListener answer 400 to the crash
+        // reports, which name patch.example.
+        _listener.Prefixes.Add($"http://*:{port}/");
         _listener.Start();
         _ = Task.Run(ServeAsync);
     }

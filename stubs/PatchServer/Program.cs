@@ -1,7 +1,7 @@
 /*
  * Command line of the patch-server and release-tool stand-ins:
- *   PatchServer.exe serve <folder> [port]      serves the folder on 127.0.0.1 (port 18080) until Enter
- *                                              or the process is stopped
+ *   PatchServer.exe serve <folder> [port]      serves the folder on the port (18080), for any host
+ *                                              name, until Enter or the process is stopped
  *   PatchServer.exe release <game folder> <server folder> <version> <build> [channel] [options]
  *       --game-exe <path>   the game file named in the manifest
  *       --launcher <folder> adds the launcher descriptor from that folder's Launcher.exe and launcher.cfg
@@ -12,7 +12,7 @@ using Stubs;
 if (args.Length >= 2 && args[0] == "serve")
 {
     using var server = new PatchServer(args[1], args.Length > 2 ? int.Parse(args[2]) : 18080);
-    Console.WriteLine($"Serving {args[1]} on http://127.0.0.1:{(args.Length > 2 ? args[2] : "18080")}/");
+    Console.WriteLine($"Serving {args[1]} on http://*:{(args.Length > 2 ? args[2] : "18080")}/");
     // Without a console to read from (started in the background) the server runs until stopped.
     if (Console.ReadLine() is null) Thread.Sleep(Timeout.Infinite);
 }

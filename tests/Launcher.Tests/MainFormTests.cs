@@ -1,8 +1,8 @@
 /*
  * The launcher window as Program runs it, with launcher.cfg beside the exe (here the tests' own
  * folder): it starts, creates its folders and tells of an update server it cannot reach, its home
- * button says when no browser opens, and its close button closes it. Updated from the
- * patch-server stand-in, START starts a game of another name and the window closes.
+ * button says when no browser opens, a press on it leaves it open, and its close button closes it.
+ * Updated from the patch-server stand-in, START starts a game of another name and the window closes.
  */
 using System.Diagnostics;
 using System.Net;
@@ -59,12 +59,15 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void TheHomeButtonSaysWhenNoBrowserOpensAndTheCloseButtonCloses()
+    public void TheHomeButtonSaysWhenNoBrowserOpensAPressOnTheWindowLeavesItOpenAndTheCloseButtonCloses()
     {
         var form = ShowUntilStartEnabled($"url=http://127.0.0.1:{FreePort()}/\nhomepage=http://127.0.0.1:{FreePort()}/");
 
         WindowPartsTests.Raise(Button(form, 487), "OnClick");
         Assert.Equal("Cannot open the home page.", Status(form));
+        // The drag is Windows-only: elsewhere a press on the background must not end the launcher.
+        WindowPartsTests.Raise(form, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0));
+        Assert.False(form.IsDisposed);
         WindowPartsTests.Raise(Button(form, 765), "OnClick");
         Assert.True(form.IsDisposed);
     }

@@ -12,8 +12,8 @@ namespace Launcher.Tests;
 [Collection("Windows Forms")]
 public class WindowPartsTests
 {
-    internal static void Raise(Control control, string method) =>
-        control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, [EventArgs.Empty]);
+    internal static void Raise(Control control, string method, EventArgs? args = null) =>
+        control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, [args ?? EventArgs.Empty]);
 
     private static Color Pixel(Control control, int x, int y)
     {

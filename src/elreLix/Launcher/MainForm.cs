@@ -186,8 +186,8 @@ internal sealed class MainForm : Form
     private void Drag(MouseEventArgs e)
     {
         // Called from MouseDown on the form and on the status label; only the left button starts a
-        // drag.
-        if (e.Button != MouseButtons.Left) return;
+        // drag, and only on Windows, the one system with user32.
+        if (e.Button != MouseButtons.Left || !OperatingSystem.IsWindows()) return;
         ReleaseCapture(); SendMessage(Handle, 0xA1, 2, 0);
     }
 

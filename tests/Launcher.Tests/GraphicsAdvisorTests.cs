@@ -48,7 +48,9 @@ public class GraphicsAdvisorTests
         settings.Set("video", "crowd", "3");
         settings.Set("video", "upscale", "0");
         settings.Set("video", "upscale_quality", "2");
-        settings.Set("graphics", "fps_limit", "5");
+        settings.Set("video", "fps", "5");
+        // The dialog's own frame cap (60), which no preset touches.
+        settings.Set("graphics", "fps_limit", "2");
 
         // Hand-set values that are not low-end ones survive a named preset.
         GraphicsAdvisor.Apply(settings, GraphicsPreset.High);
@@ -62,6 +64,7 @@ public class GraphicsAdvisorTests
         settings.Set("video", "crowd", "3");
         GraphicsAdvisor.Apply(settings, GraphicsPreset.Medium);
         Assert.Equal(["3", "0", "1", "0"], Knobs(settings));
+        Assert.Equal("2", settings.Get("graphics", "fps_limit"));
     }
 
     [Fact]
@@ -84,6 +87,6 @@ public class GraphicsAdvisorTests
     private static string?[] Knobs(GameSettings settings) =>
     [
         settings.Get("video", "crowd"), settings.Get("video", "upscale"),
-        settings.Get("video", "upscale_quality"), settings.Get("graphics", "fps_limit"),
+        settings.Get("video", "upscale_quality"), settings.Get("video", "fps"),
     ];
 }

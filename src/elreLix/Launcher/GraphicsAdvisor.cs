@@ -65,18 +65,18 @@ internal static class GraphicsAdvisor
         settings.Set("graphics", "capes", Text(look.Capes));
 
         // The knobs are read back first because leaving low-end only resets the values still at
-        // their low-end setting. The frame cap is the dialog's own fps_limit index, which Save has
-        // already set from the combo box, so the preset's knob has the last word over it.
+        // their low-end setting. The frame cap knob is the video config's own fps key, apart from
+        // the dialog's fps_limit, which Save sets from the combo box and the preset leaves alone.
         var defaults = GraphicsPresets.DefaultKnobs;
         var knobs = GraphicsPresets.KnobsFor(preset, new(
             Number(settings, "video", "crowd", defaults.Crowd),
             Number(settings, "video", "upscale", defaults.Upscale),
             Number(settings, "video", "upscale_quality", defaults.UpscaleQuality),
-            Number(settings, "graphics", "fps_limit", defaults.Fps)));
+            Number(settings, "video", "fps", defaults.Fps)));
         settings.Set("video", "crowd", knobs.Crowd.ToString());
         settings.Set("video", "upscale", knobs.Upscale.ToString());
         settings.Set("video", "upscale_quality", knobs.UpscaleQuality.ToString());
-        settings.Set("graphics", "fps_limit", knobs.Fps.ToString());
+        settings.Set("video", "fps", knobs.Fps.ToString());
     }
 
     // Written the way the dialog writes its check boxes.

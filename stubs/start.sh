@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # The README's start: builds everything, makes a sample release from the game stand-in (once; `rm
 # -rf run` starts over), serves it with the patch-server stand-in on port 18080, installs the
-# launcher in run/install with a launcher.cfg pointing at that server on 127.0.0.1, and runs it with Mono on the
-# display given as the first argument (default: $DISPLAY). The server stops when the launcher does.
+# launcher in run/install with a launcher.cfg pointing at that server on 127.0.0.1, and runs it
+# with Mono on the display given as the first argument (default: $DISPLAY). The server stops when
+# the launcher does.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 export DISPLAY="${1:-${DISPLAY:?give the X display, e.g. bash stubs/start.sh :1}}"

@@ -11,8 +11,9 @@ using Stubs;
 
 if (args.Length >= 2 && args[0] == "serve")
 {
-    using var server = new PatchServer(args[1], args.Length > 2 ? int.Parse(args[2]) : 18080);
-    Console.WriteLine($"Serving {args[1]} on http://*:{(args.Length > 2 ? args[2] : "18080")}/");
+    var port = args.Length > 2 ? int.Parse(args[2]) : 18080;
+    using var server = new PatchServer(args[1], port);
+    Console.WriteLine($"Serving {args[1]} on http://*:{port}/");
     // Without a console to read from (started in the background) the server runs until stopped.
     if (Console.ReadLine() is null) Thread.Sleep(Timeout.Infinite);
 }

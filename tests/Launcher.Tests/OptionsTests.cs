@@ -1,7 +1,8 @@
 /*
  * The options dialog on an install of its own: it reads the player's copy of the settings before
  * the install's, recognises the preset they hold, and Save writes the chosen preset and the other
- * choices to both copies and the renderer driver beside the game. Default Settings keeps a backup.
+ * choices to both copies and the renderer driver beside the game. Default Settings keeps a backup,
+ * drops the game settings and keeps the other sections, such as key bindings.
  */
 using elreLix.Domain;
 using elreLix.Launcher;
@@ -54,6 +55,38 @@ public sealed class OptionsTests : IDisposable
             Assert.Contains("; kept comment=", saved.Lines);
         }
         Assert.True(GameSettings.UsesVulkan(Path.Combine(_dir, "Binaries")));
+        Assert.Equal(DialogResult.OK, dialog.DialogResult);
+    }
+
+    [Fact]
+    public void DefaultSettingsResetsTheGameSettingsAndKeepsTheOtherSections()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_dir, "user"));
+        var path = GameSettings.UserPath();
+        WritePreset(path, GraphicsPreset.High);
+        var settings = GameSettings.Load(path);
+        settings.Set("input", "jump", "Space");
+        settings.Save(path);
+
+        using var dialog = new OptionsForm(_dir, "Binaries/valvoVex_Game.exe");
+        dialog.Show();
+        // The confirmation is modal, so a timer in its message loop presses its OK.
+        using var confirm = new System.Windows.Forms.Timer { Interval = 100 };
+        confirm.Tick += (_, _) =>
+        {
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(form => form.Text == "Default Settings").ToList())
+                box.Controls.OfType<Button>().Single(button => button.Text == "OK").PerformClick();
+        };
+        confirm.Start();
+        dialog.Controls.OfType<Button>().Single(button => button.Text == "Default Settings").PerformClick();
+        confirm.Stop();
+
+        var reset = GameSettings.Load(path);
+        Assert.Equal("Space", reset.Get("input", "jump"));
+        Assert.Null(reset.Get("graphics", "shadows"));
+        Assert.Equal("0", reset.Get("graphics", "renderer"));
+        var backup = GameSettings.Load(Path.Combine(Path.GetDirectoryName(path)!, GameSettings.BackupFileName));
+        Assert.Equal(GraphicsPreset.High, GraphicsAdvisor.Current(backup));
         Assert.Equal(DialogResult.OK, dialog.DialogResult);
     }
 

@@ -104,6 +104,26 @@ namespace elreLix.Launcher
         /// <summary>An empty config.</summary>
         public static GameSettings Empty() => new GameSettings(Array.Empty<string>());
 
+        /// <summary>
+        /// A copy without the given sections, each from its header to the next one. Lines before
+        /// the first header and every other section are kept as they are.
+        /// </summary>
+        public GameSettings Without(IEnumerable<string> sections)
+        {
+            var kept = new List<string>();
+            bool dropped = false;
+            foreach (var line in _lines)
+            {
+                // A header is found as in Get and Set.
+                if (line.TrimStart().StartsWith('['))
+                    dropped = sections.Any(section => line.Trim() == "[" + section + "]");
+                if (!dropped)
+                    kept.Add(line);
+            }
+
+            return new GameSettings(kept);
+        }
+
         /// <summary>The install's config.</summary>
         public static string InstallPath(string baseDir) => Path.Combine(baseDir, "Config", FileName);
 

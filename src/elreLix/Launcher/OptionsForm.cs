@@ -2,7 +2,8 @@
  * Shows the game's settings in a fixed-size dialog and writes the player's choices back to disk.
  * The constructor reads each value from the user settings file, falling back to the install file,
  * and selects it in a combo box or check box. Save writes every settings path and then the
- * renderer driver. Reset restores the defaults but keeps display mode, resolution and renderer.
+ * renderer driver. Reset restores the defaults of the video, graphics and audio sections but keeps
+ * display mode, resolution, renderer and the other sections, such as key bindings.
  * Both stop while a process from the game directory is running. The dialog closes with OK only
  * after a write succeeds; on an I/O or access failure it shows a message and stays open.
  */
@@ -30,6 +31,8 @@ internal sealed class OptionsForm : Form
     [
         GraphicsPreset.LowEnd, GraphicsPreset.Low, GraphicsPreset.Medium,
         GraphicsPreset.High, GraphicsPreset.Ultra, GraphicsPreset.Custom];
+    // The sections whose keys Default Settings returns to the game's defaults.
+    private static readonly string[] SettingSections = ["video", "graphics", "audio"];
     /// <summary>
     /// An index into FpsLimits rather than a frame rate, so 0 selects "Unlimited".
     /// </summary>
@@ -249,15 +252,18 @@ internal sealed class OptionsForm : Form
             // Recorded before either reset runs, so the display keys are written to the user file
             // only when the player already had one.
             var withProfile = File.Exists(user);
+            // Read before the resets remove the files. Only the sections of the game settings go,
+            // so key bindings, window positions and every other section are written back, with
+            // display mode, resolution, renderer and the migration flag added by Write.
+            var install = GameSettings.Load(GameSettings.InstallPath(_baseDir)).Without(SettingSections);
+            var profile = GameSettings.Load(user).Without(SettingSections);
             GameSettings.ResetToDefaults(GameSettings.InstallPath(_baseDir));
             GameSettings.ResetToDefaults(user);
-            // Holds only the keys Write sets, so the saves below add back just display mode,
-            // resolution, renderer and the migration flag.
-            var settings = GameSettings.Empty();
-            Write(settings);
-            settings.Save(GameSettings.InstallPath(_baseDir));
+            Write(install);
+            install.Save(GameSettings.InstallPath(_baseDir));
+            Write(profile);
             if (withProfile)
-                settings.Save(user);
+                profile.Save(user);
             ApplyDriver();
         }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)

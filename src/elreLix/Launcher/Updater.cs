@@ -465,7 +465,7 @@ sealed class Updater
             // exactly through LoadCache.
             File.WriteAllText(_cachePath, JsonSerializer.Serialize(_cache));
         }
-        catch (IOException)
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)
         {
             // The next run just hashes again.
         }

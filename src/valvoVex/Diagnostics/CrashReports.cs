@@ -7,6 +7,7 @@
  * serves as its retry clock: it is restamped before each attempt and after a failure.
  */
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -202,7 +203,7 @@ public sealed class CrashReports
         // source gets the same Id. The first 16 hex digits keep 64 bits of the hash.
         var hex = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(source + '\0' + exception?.GetType().FullName)));
         return new CrashReport(
-            1, "CRASH-" + hex[..16], utc.ToString("yyyy-MM-dd HH:mm:ss"), source,
+            1, "CRASH-" + hex[..16], utc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), source,
             exception is OutOfMemoryException ? "memory" : "exception",
             Version, RuntimeInformation.OSDescription,
             RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant(),

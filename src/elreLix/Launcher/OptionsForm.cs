@@ -261,9 +261,11 @@ internal sealed class OptionsForm : Form
             GameSettings.ResetToDefaults(user);
             Write(install);
             install.Save(GameSettings.InstallPath(_baseDir));
-            Write(profile);
             if (withProfile)
+            {
+                Write(profile);
                 profile.Save(user);
+            }
             ApplyDriver();
         }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)

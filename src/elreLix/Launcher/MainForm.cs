@@ -129,7 +129,7 @@ internal sealed class MainForm : Form
         // Both Shown handlers start together and interleave on the UI thread, so the update check
         // and the news refresh run side by side.
         Shown += async (_, _) => await RunAsync();
-            Shown += async (_, _) => await RefreshNewsAsync();
+        Shown += async (_, _) => await RefreshNewsAsync();
         FormClosing += (_, _) => _cancel.Cancel();
     }
 
@@ -224,13 +224,13 @@ internal sealed class MainForm : Form
                 // SingleOrDefault throws if the manifest lists the helper more than once; a
                 // missing helper becomes an InvalidDataException and is reported as an update
                 // failure.
-                var migration = manifest.files.SingleOrDefault(file => file.path == "valvoVex_LauncherUpdate.exe")
+                var helperFile = manifest.files.SingleOrDefault(file => file.path == "valvoVex_LauncherUpdate.exe")
                     ?? throw new InvalidDataException("Launcher update helper is missing from the patch.");
                 // Only the helper is checked and, when it is outdated, downloaded; the other files
                 // are left to the updated launcher.
-                var helper = await _updater.FindOutdatedAsync(manifest with { files = [migration] }, static (_, _) => { }, _cancel.Token);
+                var helper = await _updater.FindOutdatedAsync(manifest with { files = [helperFile] }, static (_, _) => { }, _cancel.Token);
                 if (helper.Count > 0) await _updater.DownloadAsync(helper, static (_, _, _) => { }, _cancel.Token);
-                using var process = Process.Start(new ProcessStartInfo(Path.Combine(_baseDir, migration.path))
+                using var process = Process.Start(new ProcessStartInfo(Path.Combine(_baseDir, helperFile.path))
                 {
                     WorkingDirectory = _baseDir, UseShellExecute = false
                 }) ?? throw new InvalidOperationException("Cannot start the Launcher update.");
@@ -345,7 +345,7 @@ internal sealed class MainForm : Form
         }
 
         _start.Enabled = false;
-        Process? game_process = null;
+        Process? gameProcess = null;
         try
         {
             SetStatus("Starting the game...");
@@ -361,20 +361,20 @@ internal sealed class MainForm : Form
             using var session = new LaunchSession();
             session.Prepare(startInfo);
             _launchLog.Prepare(startInfo);
-            game_process = Process.Start(startInfo) ?? throw new InvalidOperationException("Cannot start the game.");
-            _runningGame = game_process;
-            _launchLog.Write($"Game process started pid={game_process.Id}");
-            _launchLog.Capture(game_process);
+            gameProcess = Process.Start(startInfo) ?? throw new InvalidOperationException("Cannot start the game.");
+            _runningGame = gameProcess;
+            _launchLog.Write($"Game process started pid={gameProcess.Id}");
+            _launchLog.Capture(gameProcess);
             // Completes only after the launch session confirms startup; failures arrive as the
             // exceptions handled below.
-            await session.ConfirmAsync(game_process, _cancel.Token);
+            await session.ConfirmAsync(gameProcess, _cancel.Token);
             _launchLog.Write("Game startup confirmed");
             Hide();
             Program.ReleaseSingleInstance();
-            await ObserveExitAsync(game_process);
+            await ObserveExitAsync(gameProcess);
             // Cleared after a normal exit, so the finally block does not watch the same process a
             // second time.
-            game_process = null;
+            gameProcess = null;
             Close();
         }
         catch (Exception ex) when (ex is Win32Exception or IOException or OperationCanceledException
@@ -399,7 +399,7 @@ internal sealed class MainForm : Form
         {
             // A game that started but failed confirmation is still watched, so its exit is logged
             // and _runningGame is cleared.
-            if (game_process != null) _ = ObserveExitAsync(game_process);
+            if (gameProcess != null) _ = ObserveExitAsync(gameProcess);
         }
     }
 

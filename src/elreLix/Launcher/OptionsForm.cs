@@ -119,9 +119,9 @@ internal sealed class OptionsForm : Form
         _sound.Checked = Read("audio", "enabled") != "false";
         // The preset is judged from one whole file, the user file when it exists and the install
         // file otherwise, rather than key by key as Read does.
-        var current_ = GraphicsAdvisor.Current(
+        var preset = GraphicsAdvisor.Current(
             File.Exists(GameSettings.UserPath()) ? user : install);
-        _quality.SelectedIndex = _initialQuality = QualityIndex(current_);
+        _quality.SelectedIndex = _initialQuality = QualityIndex(preset);
 
         var reset = new Button { Text = "Default Settings", Bounds = new Rectangle(20, 280, 140, 30) };
         var save = new Button { Text = "Save", Bounds = new Rectangle(196, 280, 80, 30) };
@@ -188,7 +188,7 @@ internal sealed class OptionsForm : Form
         settings.Set("video", "width", size[0]);
         settings.Set("video", "height", size[1]);
         settings.Set("graphics", "renderer", _renderer.SelectedIndex.ToString());
-        settings.Set("migrations", "standard_graphics_20261108", "true");
+        settings.Set("migrations", GameSettings.StandardGraphicsMigration, "true");
     }
 
     /// <summary>

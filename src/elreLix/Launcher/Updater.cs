@@ -257,13 +257,13 @@ sealed class Updater
             // The index of the current local file is built off the calling thread and is looked up
             // by chunk hash below.
             var index = await Task.Run(() => valvoVex.Patching.PatchChunks.Index(Resolve(file.path), ct), ct);
-            // local holds the bytes still to fetch: the sizes of chunks with no local entry of the
-            // same hash and size. A 100 MB file missing 30 MB is chunked and adds 30 MB to total;
-            // one missing 90 MB is downloaded whole and adds 100 MB.
-            var local = file.chunks!.Where(chunk => !index.TryGetValue(chunk.sha256, out var found) || found.Size != chunk.size).Sum(chunk => (long)chunk.size);
+            // missingBytes holds the bytes still to fetch: the sizes of chunks with no local entry
+            // of the same hash and size. A 100 MB file missing 30 MB is chunked and adds 30 MB to
+            // total; one missing 90 MB is downloaded whole and adds 100 MB.
+            var missingBytes = file.chunks!.Where(chunk => !index.TryGetValue(chunk.sha256, out var found) || found.Size != chunk.size).Sum(chunk => (long)chunk.size);
             // A chunked transfer only pays off below 80% of the whole file;
             // otherwise the whole file is downloaded.
-            if (local < file.size * 0.8) { indexes.Add(file.path, index); total += local; }
+            if (missingBytes < file.size * 0.8) { indexes.Add(file.path, index); total += missingBytes; }
             else { total += file.size; }
         }
         // Math.Max keeps the reported total at least 1, so a caller computing a fraction never

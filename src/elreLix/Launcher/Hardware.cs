@@ -47,11 +47,11 @@ namespace elreLix.Launcher
 
         public string Describe()
         {
-            var memory = Best;
+            var best = Best;
             // Worked: a best adapter with 4,294,967,296 bytes gives "Name (4 GB)", one with 0
             // bytes gives only its name, and no adapters gives "unknown graphics".
-            string card = memory is null ? "unknown graphics"
-                : memory.MemoryBytes > 0 ? $"{memory.Name} ({Gb(memory.MemoryBytes)} GB)" : memory.Name;
+            string card = best is null ? "unknown graphics"
+                : best.MemoryBytes > 0 ? $"{best.Name} ({Gb(best.MemoryBytes)} GB)" : best.Name;
 
             return $"{card}, {Gb(MemoryBytes)} GB RAM, {Cores} cores";
         }

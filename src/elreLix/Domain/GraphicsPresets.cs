@@ -74,7 +74,7 @@ namespace elreLix.Domain
         };
 
         /// <summary>Presets that turn the volumetric fog off: low-end and Low.</summary>
-        public static bool TurnsOffTerrainEffect(GraphicsPreset preset) =>
+        public static bool TurnsOffFog(GraphicsPreset preset) =>
             preset == GraphicsPreset.LowEnd || preset == GraphicsPreset.Low;
 
         /// <summary>The terrain/water look of each preset.</summary>
@@ -89,7 +89,7 @@ namespace elreLix.Domain
         /// <summary>Low-end and Low force volumetric fog off; the other presets
         /// leave it as it is (null = leave it).</summary>
         public static bool? FogOf(GraphicsPreset preset) =>
-            TurnsOffTerrainEffect(preset) ? false : null;
+            TurnsOffFog(preset) ? false : null;
 
         /// <summary>Video config values for a preset. Custom keeps the current ones.</summary>
         public static GraphicsKnobs KnobsFor(GraphicsPreset preset, GraphicsKnobs current)

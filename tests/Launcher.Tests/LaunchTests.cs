@@ -62,7 +62,7 @@ public sealed class LaunchTests : IDisposable
     [Fact]
     public void RecordWritesAReportWithCategoryAndCodeWithoutAnException()
     {
-        new CrashReports(_dir).Record("launcher", "game-exit", exitCode: 3);
+        new CrashReports(_dir).Record("launcher", "game-exit", code: 3);
         var report = JsonSerializer.Deserialize<CrashReport>(File.ReadAllBytes(Assert.Single(Directory.GetFiles(_dir, "*.json"))))!;
         Assert.Equal(("game-exit", 3, "none"), (report.Category, report.Code, report.ErrorType));
     }

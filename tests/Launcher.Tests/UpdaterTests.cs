@@ -177,7 +177,7 @@ public sealed class UpdaterTests : IDisposable
     {
         var folder = Path.Combine(_dir, "reports");
         var reports = new CrashReports(folder, endpoint: new Uri(_url + "reports/v1"));
-        reports.Record("launcher", "game-exit", exitCode: 3);
+        reports.Record("launcher", "game-exit", code: 3);
         var old = Assert.Single(Directory.GetFiles(folder));
         var body = File.ReadAllText(old);
         File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddMinutes(-11));

@@ -416,7 +416,7 @@ internal sealed class MainForm : Form
             if (game.ExitCode != 0)
             {
                 _reports.Record("launcher", _launchLog.GraphicsFailure ? "graphics-error" : "game-exit",
-                    exitCode: game.ExitCode);
+                    code: game.ExitCode);
                 await SendReportsAsync();
             }
         }

@@ -85,8 +85,8 @@ public sealed class CrashReports
 
     public void Capture(Exception exception, string source) => Save(Build(exception, source, DateTime.UtcNow));
 
-    public void Record(string source, string category, Exception? exception = null, int? exitCode = null) =>
-        Save(Build(exception, source, DateTime.UtcNow) with { Category = category, Code = exitCode });
+    public void Record(string source, string category, Exception? exception = null, int? code = null) =>
+        Save(Build(exception, source, DateTime.UtcNow) with { Category = category, Code = code });
 
     private void Save(CrashReport report)
     {
